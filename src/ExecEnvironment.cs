@@ -100,9 +100,11 @@ namespace LorlaNia
         {
             try
             {
+                //set before starting, since start() reads it at once; a background thread lets the program exit after Stop
+                this.running = true;
+                t.IsBackground = true;
                 //starting thread
                 t.Start();
-                this.running = true;
             }
             catch (Exception e)
             {
@@ -282,8 +284,9 @@ namespace LorlaNia
                 {
                     proc.StartInfo.UseShellExecute = false;
                 }
-                proc.StartInfo.RedirectStandardOutput = true;
-                proc.StartInfo.RedirectStandardError = true;
+                //a shell has no streams to redirect
+                proc.StartInfo.RedirectStandardOutput = !createShell;
+                proc.StartInfo.RedirectStandardError = !createShell;
 
                 proc.Start();
 
@@ -293,8 +296,7 @@ namespace LorlaNia
                 // is not copied.
                 if (!createShell)
                 {
-                    // The loop runs only while running is true, and initThread sets that flag only
-                    // after t.Start() returns.
+                    // The loop runs only while running is true.
                     while (str != null && this.running)
                     {
                         //read line per line
