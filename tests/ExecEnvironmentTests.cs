@@ -24,6 +24,7 @@ namespace LorlaNia
         public void Dispose()
         {
             form.Close();
+            Directory.Delete(dir, true);
         }
 
         private void press(Button b, String cmd, String param)
