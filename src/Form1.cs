@@ -72,10 +72,12 @@ namespace LorlaNia
             return gateway.Text;
         }
 
-        //ExecEnvironment calls these from its reader thread: pass the call to the window's thread
+        //ExecEnvironment calls these from its reader thread: pass the call to the window's thread,
+        //none once the window is closed
         private void onWindow(Action a)
         {
-            if (InvokeRequired) Invoke(a); else a();
+            if (!InvokeRequired) a();
+            else if (!IsDisposed) Invoke(a);
         }
 
         public void logMsg(String msg)
