@@ -4,6 +4,7 @@ namespace LorlaNia
     using System.Diagnostics;
     using System.IO;
     using System.Threading;
+    using System.Threading.Tasks;
 
     internal class ExecEnvironment
     {
@@ -17,7 +18,7 @@ namespace LorlaNia
         private Process proc, proc2;
         private Form1 formP;
         private Thread t;
-        private bool running = false;
+        private volatile bool running = false;
         private int progressCnt = 0;
         //should be a shell be created?
         private bool createShell;
@@ -123,14 +124,17 @@ namespace LorlaNia
                 // from startCmd is not touched.
                 if (proc != null)
                 {
-                    //suspend thread
-                    t.Suspend();
+                    //suspend thread, if it has not ended yet
+                    bool alive = t.IsAlive;
+                    if (alive) t.Suspend();
                     // This waits a second between suspending the reader thread and killing the
                     // process.
                     Thread.Sleep(1000);
                     //kill the process
                     proc.Kill();
                     this.running = false;
+                    //let the reader thread see the end of the stream and finish
+                    if (alive) t.Resume();
                 }
             }
             catch (Exception e)
@@ -173,6 +177,7 @@ namespace LorlaNia
             // ExitCode can be read only after the process has exited, which WaitForExit guarantees
             // here.
             EXIT_CODE = proc2.ExitCode;
+            proc2.Dispose();
             // Copying happens only for the value 1. The default of -1, and every other value,
             // skips it.
             if (copyCache == 1)
@@ -296,6 +301,8 @@ namespace LorlaNia
                 // is not copied.
                 if (!createShell)
                 {
+                    //stderr is drained meanwhile, so a child that writes much to it cannot block
+                    Task<string> err = proc.StandardError.ReadToEndAsync();
                     // The loop runs only while running is true.
                     while (str != null && this.running)
                     {
@@ -303,7 +310,7 @@ namespace LorlaNia
                         str = proc.StandardOutput.ReadLine();
                         if (str != null)
                         {
-                            // A stdout line starting with "ERROR" ends the loop. ReadToEnd then
+                            // A stdout line starting with "ERROR" ends the loop. err.Result then
                             // blocks until the child closes its error stream, so the whole error
                             // output is logged as one message.
                             if (!str.StartsWith("ERROR"))
@@ -321,7 +328,7 @@ namespace LorlaNia
                             else
                             {
                                 //if any error occoured in the process log it.
-                                formP.logMsg(proc.StandardError.ReadToEnd());
+                                formP.logMsg(err.Result);
                                 break;
                             }
                         }

@@ -58,6 +58,11 @@ namespace LorlaNia
             Assert.Equal("starting Dpdl-Engine...|one|two|No stdout|", form.log.Text.Replace(Environment.NewLine, "|"));
             Assert.Equal(2, form.env.getProgCnt());
 
+            //more stderr than a pipe holds does not block the child
+            form.log.Clear();
+            press(form.startB, "sh", "-c \"yes x | head -c 200000 >&2; echo done\"");
+            Assert.True(waitLog("No stdout"));
+
             form.log.Clear();
             press(form.startB, "no-such-command", "");
             Assert.True(waitLog("Error in starting Dpdl support"));
@@ -115,6 +120,8 @@ namespace LorlaNia
             String pid = File.ReadAllText(dir + "/pid").Trim();
             form.stopB.PerformClick();
             Assert.True(wait(() => !Directory.Exists("/proc/" + pid)));
+            //the reader thread is not left suspended
+            Assert.True(waitLog("No stdout"));
         }
 
         [Fact]
