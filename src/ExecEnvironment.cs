@@ -15,7 +15,7 @@ namespace LorlaNia
         //exit code of the process
         private int EXIT_CODE;
         //respective process
-        private Process proc, proc2;
+        private Process proc, cmdProc;
         private Form1 formP;
         private Thread t;
         private volatile bool running = false;
@@ -120,7 +120,7 @@ namespace LorlaNia
             //check if process is running
             try
             {
-                // Only proc, the process started by start(), is checked and killed here; proc2
+                // Only proc, the process started by start(), is checked and killed here; cmdProc
                 // from startCmd is not touched.
                 if (proc != null)
                 {
@@ -148,36 +148,36 @@ namespace LorlaNia
             //starting process in a shell
             try{
             //special Thread where the awkward output and controller flow is handled
-            proc2 = new Process();
+            cmdProc = new Process();
             //set commands
-            proc2.StartInfo.FileName = cmd;
+            cmdProc.StartInfo.FileName = cmd;
             //arguments or parameter
             if (param != null)
             {
-                proc2.StartInfo.Arguments = param;
+                cmdProc.StartInfo.Arguments = param;
             }
-            proc2.StartInfo.CreateNoWindow = isHidden;
+            cmdProc.StartInfo.CreateNoWindow = isHidden;
             //create shell if false redirect to a java System class
             if (createShell)
             {
-                proc2.StartInfo.UseShellExecute = true;
+                cmdProc.StartInfo.UseShellExecute = true;
             }
             else
             {
-                proc2.StartInfo.UseShellExecute = false;
+                cmdProc.StartInfo.UseShellExecute = false;
             }
             // Output is not redirected here, so WaitForExit cannot stall on a full pipe that
             // nobody reads.
-            proc2.StartInfo.RedirectStandardOutput = false;
-            proc2.StartInfo.RedirectStandardError = false;
+            cmdProc.StartInfo.RedirectStandardOutput = false;
+            cmdProc.StartInfo.RedirectStandardError = false;
             //start the process
-            proc2.Start();
+            cmdProc.Start();
             //wait until it terminates.
-            proc2.WaitForExit();
+            cmdProc.WaitForExit();
             // ExitCode can be read only after the process has exited, which WaitForExit guarantees
             // here.
-            EXIT_CODE = proc2.ExitCode;
-            proc2.Dispose();
+            EXIT_CODE = cmdProc.ExitCode;
+            cmdProc.Dispose();
             // Copying happens only for the value 1. The default of -1, and every other value,
             // skips it.
             if (copyCache == 1)
