@@ -17,7 +17,7 @@ namespace LorlaNia
         //respective process
         private Process proc, cmdProc;
         private Form1 formP;
-        private Thread t;
+        private Thread thread;
         private volatile bool running = false;
         private int progressCnt = 0;
         //should be a shell be created?
@@ -41,8 +41,8 @@ namespace LorlaNia
             this.isHidden = true;
             // The thread is created here but not started. initThread starts it, and a Thread can
             // be started only once.
-            this.t = new Thread(new ThreadStart(this.start));
-            this.t.Priority = ThreadPriority.Normal;
+            this.thread = new Thread(new ThreadStart(this.start));
+            this.thread.Priority = ThreadPriority.Normal;
         }
 
 
@@ -54,9 +54,9 @@ namespace LorlaNia
             this.copyCache = copyCache;
             this.isHidden = true;
             //creating a thread
-            this.t = new Thread(new ThreadStart(start));
+            this.thread = new Thread(new ThreadStart(start));
             //set to normal priority
-            this.t.Priority = ThreadPriority.Normal;
+            this.thread.Priority = ThreadPriority.Normal;
         }
         
         public ExecEnvironment(Form1 formP_, String cmd_, String param_, bool createShell_)
@@ -67,9 +67,9 @@ namespace LorlaNia
             this.createShell = createShell_;
             this.isHidden = true;
             //creating thread
-            this.t = new Thread(new ThreadStart(start));
+            this.thread = new Thread(new ThreadStart(start));
             //priority Normal
-            this.t.Priority = ThreadPriority.Normal;
+            this.thread.Priority = ThreadPriority.Normal;
         }
         /// <summary>
         /// This constructor creates no thread. It runs the process on the caller's thread and
@@ -103,9 +103,9 @@ namespace LorlaNia
             {
                 //set before starting, since start() reads it at once; a background thread lets the program exit after Stop
                 this.running = true;
-                t.IsBackground = true;
+                thread.IsBackground = true;
                 //starting thread
-                t.Start();
+                thread.Start();
             }
             catch (Exception e)
             {
@@ -125,8 +125,8 @@ namespace LorlaNia
                 if (proc != null)
                 {
                     //suspend thread, if it has not ended yet
-                    bool alive = t.IsAlive;
-                    if (alive) t.Suspend();
+                    bool alive = thread.IsAlive;
+                    if (alive) thread.Suspend();
                     // This waits a second between suspending the reader thread and killing the
                     // process.
                     Thread.Sleep(1000);
@@ -134,7 +134,7 @@ namespace LorlaNia
                     proc.Kill();
                     this.running = false;
                     //let the reader thread see the end of the stream and finish
-                    if (alive) t.Resume();
+                    if (alive) thread.Resume();
                 }
             }
             catch (Exception e)
