@@ -354,5 +354,5 @@ namespace LorlaNia
 
             }//end Try
         }//end start()
-    }//end class ExecEnviroinment
+    }//end class ExecEnvironment
 }
